@@ -32,7 +32,7 @@ namespace NGSMSPackage
                         filePaths.Add(directory + @"\" + Path.GetFileName(file));
                         // The part name keeps the subfolder name as a prefix, so unpacking
                         // recreates that folder under the target.
-                        filePathsInsidePackage.Add(PackUriHelper.CreatePartUri(new Uri(Path.GetFileName(directory) + @"\" + Path.GetFileName(file), UriKind.Relative)));
+                        filePathsInsidePackage.Add(PackUriHelper.CreatePartUri(new Uri(Path.GetFileName(directory) + "/" + Path.GetFileName(file), UriKind.Relative)));
                     }
                 }
 
@@ -65,7 +65,7 @@ namespace NGSMSPackage
                                 break;
                         }
 
-                        using (FileStream Fstream = new FileStream(filePaths[i].ToUpper()
+                        using (FileStream Fstream = new FileStream(filePaths[i]
                             , FileMode.Open, FileAccess.Read))
                         {
                             CopyStream(Fstream, part.GetStream());
