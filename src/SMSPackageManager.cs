@@ -52,11 +52,11 @@ namespace NGSMSPackage
         }
         public Boolean IsValideSMSPackage(SMSPackage Package)
         {
-            return true;
+            return Package.Status == GlobalEnumerations.SMSPackageStates.Valid;
         }
         public Boolean IsValideSMSPackage(String Filepath)
         {
-            return true;
+            return GetSMSPackage(Filepath).Status == GlobalEnumerations.SMSPackageStates.Valid;
         }
         public GlobalEnumerations.IOReturnCodes SaveSMSPackage(SMSPackage Package)
         {

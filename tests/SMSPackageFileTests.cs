@@ -147,6 +147,17 @@ public class SMSPackageFileTests
     }
 
     [Fact]
+    public void OnlyASavedPackageIsValid()
+    {
+        SMSPackage saved = NewPackage();
+        manager.SaveSMSPackage(saved);
+        Assert.True(manager.IsValideSMSPackage(saved.Filename));
+        Assert.True(manager.IsValideSMSPackage(manager.GetSMSPackage(saved.Filename)));
+        Assert.False(manager.IsValideSMSPackage(WriteFile("text.sms", "no package")));
+        Assert.False(manager.IsValideSMSPackage(manager.GetSMSPackage(WriteFile("text.sms", "no package"))));
+    }
+
+    [Fact]
     public void PackAndUnpackGiveBackTheFolder()
     {
         string source = Directory.CreateDirectory(Path.Combine(folder, "source")).FullName;
