@@ -108,10 +108,11 @@ namespace NGSMSPackage
                         {
                             Directory.CreateDirectory(directoryName);
                         }
-                        // FileMode.Create overwrites a file of the same name in the target.
+                        // A file of the same name in the target is overwritten only when Overwrite
+                        // is set; else FileMode.CreateNew throws.
                         using (FileStream fileStream = new FileStream(
                                 temp
-                            , FileMode.Create, FileAccess.ReadWrite))
+                            , Overwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.ReadWrite))
                         {
                             CopyStream(part.GetStream(), fileStream);
                         }

@@ -170,5 +170,8 @@ public class SMSPackageFileTests
         CompressionHandler.UncompressPackage(packagePath, target, true);
         Assert.Equal("<a />", File.ReadAllText(Path.Combine(target, "a.xml")));
         Assert.Equal("plugin", File.ReadAllText(Path.Combine(target, "sub", "b.scnplg")));
+        File.WriteAllText(Path.Combine(target, "a.xml"), "<mine />");
+        Assert.Throws<IOException>(() => CompressionHandler.UncompressPackage(packagePath, target, false));
+        Assert.Equal("<mine />", File.ReadAllText(Path.Combine(target, "a.xml")));
     }
 }
