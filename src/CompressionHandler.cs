@@ -86,7 +86,7 @@ namespace NGSMSPackage
         {
             try
             {
-                using (Package package = Package.Open(sourcePackagePath, FileMode.Open))
+                using (Package package = Package.Open(sourcePackagePath, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     PackagePartCollection parts = package.GetParts();
 

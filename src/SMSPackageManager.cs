@@ -172,6 +172,11 @@ namespace NGSMSPackage
                     }
                     return GlobalEnumerations.IOReturnCodes.Success;
                 }
+                if (File.Exists(Package.Filename + ".backup"))
+                {
+                    File.Delete(Package.Filename);
+                    File.Move(Package.Filename + ".backup", Package.Filename);
+                }
             }
             catch (System.Exception ex)
             {
@@ -193,6 +198,7 @@ namespace NGSMSPackage
             String tempFolder = Path.GetTempFileName() + ".sms";
             while (Directory.Exists(tempFolder)) tempFolder = Path.GetTempFileName() + ".sms";
             Directory.CreateDirectory(tempFolder);
+            File.Delete(Path.ChangeExtension(tempFolder, null));
             return tempFolder;
         }
         private String toXMLString(String source)
