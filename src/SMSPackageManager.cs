@@ -447,6 +447,7 @@ namespace NGSMSPackage
                         if (rule == null)
                         {
                             package.AddNewRule(out rule);
+                            rule.Id = myInt;
                             rule.PluginFullname = GetValue(node, "Plugin", globalData);
                             rule.EnableLogging = GetValue(node, "RuleLogging", globalData).ToLower() == "yes" ? true : false;
                             myValue = GetValue(node, "ManagementProtocol", globalData);

@@ -93,6 +93,9 @@ public class SMSPackageFileTests
         Assert.True(package.Rules[1].EventOnScannerConnect);
         Assert.Equal("hid", package.Rules[1].ManagementProtocol.Value);
         Assert.False(package.IsGlobalTriggers());
+        saved.Rules.RemoveAt(1);
+        manager.SaveSMSPackage(saved);
+        Assert.Equal(new[] { 1, 3 }, manager.GetSMSPackage(saved.Filename).Rules.Select(rule => rule.Id));
     }
 
     [Fact]
