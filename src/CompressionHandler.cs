@@ -99,9 +99,9 @@ namespace NGSMSPackage
                     {
                         // Part URIs begin with "/", so "C:\out" plus "/sub/a.xml" becomes
                         // "C:\out\sub\a.xml" after the slash swap below.
-                        string temp = destinationPackagePath + part.Uri.OriginalString;
-                        temp = temp.Replace('/', '\\');
-                        string directoryName = Path.GetDirectoryName(temp);
+                        string targetPath = destinationPackagePath + part.Uri.OriginalString;
+                        targetPath = targetPath.Replace('/', '\\');
+                        string directoryName = Path.GetDirectoryName(targetPath);
                         // Each part may sit in a subfolder, so its folder is created before the
                         // file is written.
                         if (!Directory.Exists(directoryName))
@@ -111,7 +111,7 @@ namespace NGSMSPackage
                         // A file of the same name in the target is overwritten only when Overwrite
                         // is set; else FileMode.CreateNew throws.
                         using (FileStream fileStream = new FileStream(
-                                temp
+                                targetPath
                             , Overwrite ? FileMode.Create : FileMode.CreateNew, FileAccess.ReadWrite))
                         {
                             CopyStream(part.GetStream(), fileStream);
