@@ -240,7 +240,7 @@ namespace NGSMSPackage
                     modelBlock = modelNode.Replace("#actions#", actions).
                            Replace("%modelList%", modelList);
                     String myRule = this.dataDictionary.SelectSingleNode("//templates/template[@name='rules']").InnerXml;
-                    String myTimeRule = "";
+                    String myEvent = "";
                     myRule = myRule.Replace("%Id%", rule.Id.ToString()).Replace("%Plugin%", toXMLString(rule.Plugin.FullNameEx)).
                             Replace("%EnableRuleLogging%", rule.EnableLogging ? "yes" : "no").
                             Replace("%ManagementProtocol%", rule.ManagementProtocol.Value).
@@ -248,22 +248,22 @@ namespace NGSMSPackage
                             Replace("%EnableConfigureScanner%", rule.EnableConfigureScanner ? "yes" : "no");
                     if (rule.EventOnDateTime)
                     {
-                        myTimeRule = this.dataDictionary.SelectSingleNode("//templates/template[@name='onTime']").InnerXml;
-                        rules += (myRule.Replace("%Event%", "on_time").Replace("#events#", myTimeRule).
+                        myEvent = this.dataDictionary.SelectSingleNode("//templates/template[@name='onTime']").InnerXml;
+                        rules += (myRule.Replace("%Event%", "on_time").Replace("#events#", myEvent).
                                 Replace("#modelBlocks#", modelBlock).
                                 Replace("%time%", rule.OnDateTimeComplete.ToString("yyyy:MM:dd:HH:mm")).
                                 Replace("%recurrent%", toXMLString(rule.RecurrentPattern.Value)));
                     }
                     if (rule.EventOnScannerConnect)
                     {
-                        myTimeRule = this.dataDictionary.SelectSingleNode("//templates/template[@name='onScannerAttach']").InnerXml;
-                        rules += (myRule.Replace("%Event%", "on_scanner_attached").Replace("#events#", myTimeRule).
+                        myEvent = this.dataDictionary.SelectSingleNode("//templates/template[@name='onScannerAttach']").InnerXml;
+                        rules += (myRule.Replace("%Event%", "on_scanner_attached").Replace("#events#", myEvent).
                                 Replace("#modelBlocks#", modelBlock));
                     }
                     if (rule.EventOnServiceStart)
                     {
-                        myTimeRule = this.dataDictionary.SelectSingleNode("//templates/template[@name='onServiceStart']").InnerXml;
-                        rules += (myRule.Replace("%Event%", "on_service_start").Replace("#events#", myTimeRule).
+                        myEvent = this.dataDictionary.SelectSingleNode("//templates/template[@name='onServiceStart']").InnerXml;
+                        rules += (myRule.Replace("%Event%", "on_service_start").Replace("#events#", myEvent).
                                 Replace("#modelBlocks#", modelBlock));
                     }
                 }
@@ -280,8 +280,7 @@ namespace NGSMSPackage
         private String FillNode(Object Package, XmlNode selectedNode)
         {
             Dictionary<String, String> keywords = extractKeywordsFromXML(selectedNode);
-            Object referenceObject = Package;
-            FillKeywordsFromDataObject(keywords, referenceObject);
+            FillKeywordsFromDataObject(keywords, Package);
             return ReplaceKeywords(keywords, selectedNode);
         }
         private String ReplaceKeywords(Dictionary<String, String> keywords, XmlNode myNode)
@@ -530,14 +529,14 @@ namespace NGSMSPackage
         }
         private String GetFileHash(String Filename)
         {
-            IntPtr myMessage = Marshal.StringToHGlobalUni(Filename);
+            IntPtr fileNamePtr = Marshal.StringToHGlobalUni(Filename);
             byte[] key = Encoding.ASCII.GetBytes("00000000-0000-0000-0000-000000000000");
             uint Length = 0;
             int size = Marshal.SizeOf(key[0]) * key.Length;
             IntPtr keyptr = Marshal.AllocHGlobal(size);
             Marshal.Copy(key, 0, keyptr, key.Length);
-            IntPtr pHash = NativeMethods.KeyHashFile_MD5(myMessage, keyptr, (uint)key.Length, ref Length);
-            Marshal.FreeHGlobal(myMessage);
+            IntPtr pHash = NativeMethods.KeyHashFile_MD5(fileNamePtr, keyptr, (uint)key.Length, ref Length);
+            Marshal.FreeHGlobal(fileNamePtr);
             if (Length <= 0)
             {
                 Marshal.FreeHGlobal(keyptr);
